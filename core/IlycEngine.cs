@@ -81,7 +81,7 @@ namespace ValdeTra.ILYC.Core {
             while (true) {
                 if (Match(@"\+") != null) {
                     object right = Product();
-                    value = value is double && right is double ? (object)((double)value + (double)right) : Text(value) + Text(right);
+                    value = value is double && right is double ? (double)value + (double)right : Text(value) + Text(right);
                 } else if (Match("-") != null)
                     value = Number(value) - Number(Product());
                 else
